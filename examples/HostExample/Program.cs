@@ -6,7 +6,7 @@ using System.Text;
 using BoardDownloadUploadMod;
 using UnityEngine;
 
-static class Program
+public static class Program
 {
     static int Main(string[] args)
     {
@@ -16,11 +16,7 @@ static class Program
             return 2;
         }
         Console.OutputEncoding = Encoding.UTF8;
-        BepInEx.Paths.ConfigPath = Path.Combine(Path.GetFullPath(args[0]), "BepInEx", "config");
-        Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
-
-        new GameObject("BepInEx_Manager").AddComponent<BoardDownloadUploadPlugin>();
-        var dm = new GameObject("DrawingManager").AddComponent<DrawingManager>();
+        var dm = Start(args[0]);
 
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -42,7 +38,16 @@ static class Program
         return 0;
     }
 
-    static void Run(DrawingManager dm, string command, string rest)
+    // Loads the plug-in as BepInEx's chainloader does, then creates the game's DrawingManager.
+    public static DrawingManager Start(string gameDir)
+    {
+        BepInEx.Paths.ConfigPath = Path.Combine(Path.GetFullPath(gameDir), "BepInEx", "config");
+        Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+        new GameObject("BepInEx_Manager").AddComponent<BoardDownloadUploadPlugin>();
+        return new GameObject("DrawingManager").AddComponent<DrawingManager>();
+    }
+
+    public static void Run(DrawingManager dm, string command, string rest)
     {
         int[] n = command == "board" || command == "paint" || command == "frames" ? Array.ConvertAll(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries), int.Parse) : null;
         switch (command)
