@@ -114,32 +114,25 @@ namespace UnityEngine
         public FilterMode filterMode;
     }
 
+    // Nothing is rendered, so a texture keeps no pixels.
     public class Texture2D : Texture
     {
-        private readonly int _width;
-        private readonly Color[] _pixels;
         private static Texture2D _white;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            _width = width;
-            _pixels = new Color[width * height];
         }
 
         public static Texture2D whiteTexture
         {
             get
             {
-                if (_white == null)
-                {
-                    _white = new Texture2D(1, 1, TextureFormat.ARGB32, false);
-                    _white.SetPixel(0, 0, Color.white);
-                }
+                if (_white == null) _white = new Texture2D(1, 1, TextureFormat.ARGB32, false);
                 return _white;
             }
         }
 
-        public void SetPixel(int x, int y, Color color) { _pixels[y * _width + x] = color; }
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
