@@ -109,18 +109,21 @@ public static class Program
         if (dm.CurrentBoards.Count > 0)
         {
             var board = dm.CurrentBoards[0];
-            for (int y = 0; y < board.gridSize.y; y++)
-            {
-                var row = new StringBuilder();
-                for (int x = 0; x < board.gridSize.x; x++)
-                {
-                    int v = board.PaintColors[x].Ints[y];
-                    row.Append(v == 0 ? "." : (v - 1).ToString());
-                }
-                Console.WriteLine(row);
-            }
+            for (int y = 0; y < board.gridSize.y; y++) Console.WriteLine(Row(board, y));
             Console.WriteLine("stamps sent: " + board.StampsSent);
         }
         Console.WriteLine("panel: " + string.Join(" | ", StandInEngine.DrawnTexts));
+    }
+
+    // A row of the board: '.' for an empty cell, else its colour index.
+    public static string Row(QuadPainterGPU board, int y)
+    {
+        var row = new StringBuilder();
+        for (int x = 0; x < board.gridSize.x; x++)
+        {
+            int v = board.PaintColors[x].Ints[y];
+            row.Append(v == 0 ? "." : (v - 1).ToString());
+        }
+        return row.ToString();
     }
 }

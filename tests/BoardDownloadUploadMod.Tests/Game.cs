@@ -55,11 +55,7 @@ namespace BoardDownloadUploadMod.Tests
         public static void Type(string text) { Program.Run(Dm, "type", text); }
         public static void Frames(int n) { Program.Run(Dm, "frames", n.ToString()); }
 
-        // A row as the host example shows it: '.' for an empty cell, else the colour index.
-        public static string Row(int y)
-        {
-            return string.Concat(Current.PaintColors.Select(c => c.Ints[y] == 0 ? "." : (c.Ints[y] - 1).ToString()));
-        }
+        public static string Row(int y) { return Program.Row(Current, y); }
 
         public static string[] Files()
         {
