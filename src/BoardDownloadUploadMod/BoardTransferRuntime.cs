@@ -968,10 +968,18 @@ namespace BoardDownloadUploadMod
             int x1Dst = MapCenterIndex(x1Src, srcW, dstW);
             if (x1Dst < x0Dst) { int t = x0Dst; x0Dst = x1Dst; x1Dst = t; }
 
+            // widen to every destination cell whose center falls in the source cell (no gaps when scaling up)
+            int yDst0 = yDst;
+            while (yDst0 > 0 && MapCenterIndex(yDst0 - 1, dstH, srcH) == ySrc) yDst0--;
+            while (yDst < dstH - 1 && MapCenterIndex(yDst + 1, dstH, srcH) == ySrc) yDst++;
+            while (x0Dst > 0 && MapCenterIndex(x0Dst - 1, dstW, srcW) == x0Src) x0Dst--;
+            while (x1Dst < dstW - 1 && MapCenterIndex(x1Dst + 1, dstW, srcW) == x1Src) x1Dst++;
+
+            for (int y = yDst0; y <= yDst; y++)
             for (int x = x0Dst; x <= x1Dst; x++)
             {
-                if (dst[x, yDst] < 0) paintCells++;
-                dst[x, yDst] = color;
+                if (dst[x, y] < 0) paintCells++;
+                dst[x, y] = color;
             }
         }
 

@@ -57,6 +57,11 @@ namespace BoardDownloadUploadMod.Tests
             Assert.Equal("..........", Row(0));
             Assert.Contains("已上传(无损本地)", TakeLog());
             Assert.Equal(0, Current.StampsSent);
+
+            Board(40, 20, keepFiles: true);
+            Key(KeyCode.F8);
+            Assert.Equal("...." + new string('3', 20) + new string('.', 16), Row(8));
+            Assert.Equal(Row(8), Row(9));
         }
 
         [Fact]
