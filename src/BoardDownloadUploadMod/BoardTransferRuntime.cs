@@ -484,10 +484,10 @@ namespace BoardDownloadUploadMod
             int titleSize = Mathf.RoundToInt(18f * scale);
             int btnSize = Mathf.RoundToInt(13f * scale);
             int hintSize = Mathf.RoundToInt(11.5f * scale);
-            var closeText = new Color(0.95f, 0.92f, 0.87f, 1f);
+            var iconFill = new Color(0.95f, 0.92f, 0.87f, 1f);
 
             if (_txPanel == null) _txPanel = MakeCartoonTex(128, 96, 20f, 3.2f, UI_PANEL_BG, UI_STROKE_MAIN, 0.010f, 0.03f, 1.6f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
-            if (_txPanelHeader == null) _txPanelHeader = MakeHeaderStripTex(new Color(closeText.r, closeText.g, closeText.b, 0.98f));
+            if (_txPanelHeader == null) _txPanelHeader = MakeHeaderStripTex(new Color(iconFill.r, iconFill.g, iconFill.b, 0.98f));
             if (_txHeaderDivider == null) _txHeaderDivider = MakeTex(new Color(UI_STROKE_SUB.r, UI_STROKE_SUB.g, UI_STROKE_SUB.b, 0.55f));
 
             if (_txBtn == null) _txBtn = MakeCartoonTex(112, 44, 16f, 3.0f, UI_ACCENT_GREEN, UI_STROKE_MAIN, 0.010f, 0.028f, 1.4f, new Color(0.23f, 0.18f, 0.17f, 0.11f));
@@ -511,12 +511,12 @@ namespace BoardDownloadUploadMod
 
             if (_txTagWorking == null) _txTagWorking = MakeCartoonTex(92, 30, 14f, 2.8f, new Color(0.92f, 0.82f, 0.72f, 1f), UI_STROKE_MAIN, 0.008f, 0.018f, 1.0f, new Color(0.23f, 0.18f, 0.17f, 0.07f));
             if (_txTagDone == null) _txTagDone = MakeCartoonTex(92, 30, 14f, 2.8f, new Color(0.86f, 0.91f, 0.83f, 1f), UI_STROKE_MAIN, 0.008f, 0.018f, 1.0f, new Color(0.23f, 0.18f, 0.17f, 0.07f));
-            if (_txIconD == null) _txIconD = MakeCartoonTex(64, 64, 20f, 3.4f, closeText, UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
-            if (_txIconDHover == null) _txIconDHover = MakeCartoonTex(64, 64, 20f, 3.4f, Mul(closeText, 1.03f), UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
-            if (_txIconDActive == null) _txIconDActive = MakeCartoonTex(64, 64, 20f, 3.4f, Mul(closeText, 0.96f), UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
-            if (_txIconClose == null) _txIconClose = MakeCartoonTex(64, 64, 20f, 3.4f, closeText, UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
-            if (_txIconCloseHover == null) _txIconCloseHover = MakeCartoonTex(64, 64, 20f, 3.4f, Mul(closeText, 1.03f), UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
-            if (_txIconCloseActive == null) _txIconCloseActive = MakeCartoonTex(64, 64, 20f, 3.4f, Mul(closeText, 0.96f), UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
+            if (_txIconD == null) _txIconD = MakeCartoonTex(64, 64, 20f, 3.4f, iconFill, UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
+            if (_txIconDHover == null) _txIconDHover = MakeCartoonTex(64, 64, 20f, 3.4f, Mul(iconFill, 1.03f), UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
+            if (_txIconDActive == null) _txIconDActive = MakeCartoonTex(64, 64, 20f, 3.4f, Mul(iconFill, 0.96f), UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
+            if (_txIconClose == null) _txIconClose = MakeCartoonTex(64, 64, 20f, 3.4f, iconFill, UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
+            if (_txIconCloseHover == null) _txIconCloseHover = MakeCartoonTex(64, 64, 20f, 3.4f, Mul(iconFill, 1.03f), UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
+            if (_txIconCloseActive == null) _txIconCloseActive = MakeCartoonTex(64, 64, 20f, 3.4f, Mul(iconFill, 0.96f), UI_STROKE_MAIN, 0.011f, 0.020f, 1.5f, new Color(0.23f, 0.18f, 0.17f, 0.10f));
 
             if (_txScrollTrack == null) _txScrollTrack = MakeTex(new Color(0.89f, 0.85f, 0.79f, 0.85f));
             if (_txScrollThumb == null) _txScrollThumb = MakeCartoonTex(14, 36, 7f, 2.2f, new Color(0.93f, 0.89f, 0.83f, 1f), UI_STROKE_SUB, 0.008f, 0.018f, 0.8f, new Color(0.22f, 0.17f, 0.15f, 0.08f));
