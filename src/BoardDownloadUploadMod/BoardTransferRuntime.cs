@@ -150,14 +150,12 @@ namespace BoardDownloadUploadMod
                 float sideMargin = Mathf.Clamp(sw * 0.008f, 8f, 16f);
                 float rightReserve = Mathf.Clamp(sw * 0.028f, 24f, 64f);
                 float btnSize = Mathf.Round(44f * scale);
-                float topMarginToBtn = sideMargin;
 
                 // 收起时右上角只留 D 按钮
                 float btnX = sw - btnSize - sideMargin - rightReserve;
                 if (_uiCollapsed)
                 {
-                    float btnY = topMarginToBtn;
-                    if (GUI.Button(new Rect(btnX, btnY, btnSize, btnSize), "D", _stIconBtn))
+                    if (GUI.Button(new Rect(btnX, sideMargin, btnSize, btnSize), "D", _stIconBtn))
                         _uiCollapsed = false;
                     return;
                 }
@@ -1136,8 +1134,7 @@ namespace BoardDownloadUploadMod
                 return;
             }
 
-            int queueSoft = GetQueueSoftLimit();
-            StepBasePass(queueSoft);
+            StepBasePass(GetQueueSoftLimit());
         }
 
         private static void StepBasePass(int queueSoft)
