@@ -200,7 +200,7 @@ namespace BoardDownloadUploadMod
                 float rightW = contentWidth - colGap - leftW;
                 float x0 = panelX + 12f;
 
-                if (GUI.Button(new Rect(panelX + 12f, y, leftW, topBtnH), "下载", _stBtn))
+                if (GUI.Button(new Rect(x0, y, leftW, topBtnH), "下载", _stBtn))
                     DownloadUniqueSnapshot(_customSaveName);
 
                 if (GUI.Button(new Rect(x0 + leftW + colGap, y, rightW, topBtnH), "上传", _stBtn))
@@ -216,7 +216,7 @@ namespace BoardDownloadUploadMod
                 y += topBtnH + 10f;
 
                 float rowH = Mathf.Round(30f * scale);
-                GUI.Label(new Rect(panelX + 12f, y, 82f, rowH), "保存文件名", _stLabel);
+                GUI.Label(new Rect(x0, y, 82f, rowH), "保存文件名", _stLabel);
                 Rect fieldRect = new Rect(panelX + 94f, y, panelW - 94f - 12f, rowH);
 
                 GUI.SetNextControlName("BDU_SaveNameInput");
@@ -253,7 +253,7 @@ namespace BoardDownloadUploadMod
                 bool replayActive = HasReplayWork();
                 GUIStyle tagStyle = replayActive ? _stTagWorking : _stTagDone;
                 string tagText = replayActive ? "绘画中" : "绘画完成";
-                GUI.Box(new Rect(panelX + 12f, y, 86f, 24f), tagText, tagStyle);
+                GUI.Box(new Rect(x0, y, 86f, 24f), tagText, tagStyle);
 
                 string selectedName = "(无)";
                 if (_selectedIndex >= 0 && _selectedIndex < TransferFiles.Count)
@@ -263,7 +263,7 @@ namespace BoardDownloadUploadMod
                 y += 28f;
 
                 float listH = Mathf.Max(92f, panelH - (y - panelY) - 12f);
-                Rect listRect = new Rect(panelX + 12f, y, panelW - 24f, listH);
+                Rect listRect = new Rect(x0, y, contentWidth, listH);
                 GUI.DrawTexture(listRect, _txList);
                 GUI.DrawTexture(new Rect(listRect.x, listRect.y, listRect.width, 1f), _txHeaderDivider);
                 GUI.DrawTexture(new Rect(listRect.x, listRect.yMax - 1f, listRect.width, 1f), _txHeaderDivider);
